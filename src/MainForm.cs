@@ -388,7 +388,7 @@ internal sealed class MainForm : Form
 
         foreach (char c in Path.GetInvalidFileNameChars())
         {
-            if (appTitle.Contains(c))
+            if (appTitle.IndexOf(c) >= 0)
             {
                 return "NetworkDriveMapper.lnk";
             }

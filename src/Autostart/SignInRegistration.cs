@@ -28,7 +28,7 @@ namespace NetworkDriveMapper.Autostart
         /// </summary>
         internal static SignInResult RegisterCurrentExe(string shortcutName)
         {
-            var exe = Environment.ProcessPath;
+            var exe = Assembly.GetEntryAssembly()?.Location;
             if (string.IsNullOrWhiteSpace(exe))
             {
                 return new SignInResult(false, MethodNone, "The executable path is unknown.");

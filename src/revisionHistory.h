@@ -1,0 +1,2 @@
+#define APP_TITLE "NetworkDriveMapper"
+#define APP_REVISION "V1.000"
