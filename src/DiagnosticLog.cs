@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using NetworkDriveMapper.Mapping;
 
 namespace NetworkDriveMapper;
 
@@ -65,7 +66,7 @@ internal static class DiagnosticLog
             "action=" + OneLine(action),
             "win32=" + win32Error.ToString(CultureInfo.InvariantCulture),
             "message=" + OneLine(message),
-            "target=" + @"\\fileserver.example\Share",
+            "target=" + MappingTarget.RemoteUnc,
             "other=" + OneLine(otherRemote ?? ""),
         });
 

@@ -219,7 +219,7 @@ internal sealed class MainForm : Form
         MappingDecision seed = StatusCopy.Mapping(PlannedAction.Map);
 
         _letterValue = new Label { Text = "Y:", AutoSize = true };
-        _targetValue = new Label { Text = @"\\fileserver.example\Share", AutoSize = true };
+        _targetValue = new Label { Text = MappingTarget.RemoteUnc, AutoSize = true };
 
         _stateValue = new Label { Text = seed.StateText, AutoSize = true };
         _stateValue.Font = new Font(_stateValue.Font, FontStyle.Bold);
