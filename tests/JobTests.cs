@@ -49,14 +49,15 @@ public class JobTests
         StandIn.WaitFor(form, "connected", "");
         var path = Path.Combine(Path.GetTempPath(), Process.GetCurrentProcess().ProcessName + ".heartbeat");
         var until = DateTime.UtcNow.AddSeconds(5);
-        while (!File.ReadAllText(path).EndsWith(" connected") && DateTime.UtcNow < until)
+        string line;
+        while (!(line = File.ReadAllText(path)).EndsWith(" connected") && DateTime.UtcNow < until)
         {
             System.Windows.Forms.Application.DoEvents();
             Thread.Sleep(50);
         }
 
-        var stamp = DateTime.Parse(File.ReadAllText(path).Split(' ')[0]).ToUniversalTime();
-        Assert.EndsWith(" connected", File.ReadAllText(path));
+        Assert.EndsWith(" connected", line);
+        var stamp = DateTime.Parse(line.Split(' ')[0]).ToUniversalTime();
         Assert.True(DateTime.UtcNow - stamp < TimeSpan.FromSeconds(5));
     }
 
