@@ -27,11 +27,7 @@ public class JobTests
         using var program = Process.Start(new ProcessStartInfo("mono", SignInRegistration.Quote(exe)) { UseShellExecute = false });
         try
         {
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (!StandIn.LogText().Contains("action=SignInRegistration win32=0 message=HkcuRun") && DateTime.UtcNow < until)
-            {
-                Thread.Sleep(100);
-            }
+            StandIn.WaitUntil(() => StandIn.LogText().Contains("action=SignInRegistration win32=0 message=HkcuRun"), StandIn.LogText);
         }
         finally
         {
@@ -48,13 +44,8 @@ public class JobTests
         using var form = StandIn.ShowWindow();
         StandIn.WaitFor(form, "connected", "");
         var path = Path.Combine(Path.GetTempPath(), Process.GetCurrentProcess().ProcessName + ".heartbeat");
-        var until = DateTime.UtcNow.AddSeconds(5);
-        string line;
-        while (!(line = File.ReadAllText(path)).EndsWith(" connected") && DateTime.UtcNow < until)
-        {
-            System.Windows.Forms.Application.DoEvents();
-            Thread.Sleep(50);
-        }
+        var line = "";
+        StandIn.WaitUntil(() => (line = File.ReadAllText(path)).EndsWith(" connected"), () => line);
 
         Assert.EndsWith(" connected", line);
         var stamp = DateTime.Parse(line.Split(' ')[0]).ToUniversalTime();

@@ -50,10 +50,16 @@ internal sealed class StandIn
     /// <summary>Runs the window's messages until the labels show what the check ends in.</summary>
     internal static void WaitFor(MainForm form, string state, string detailPart)
     {
+        WaitUntil(() => State(form) == state && Detail(form).Contains(detailPart), () => State(form) + ": " + Detail(form));
+    }
+
+    /// <summary>Runs the window's messages until done holds, failing after 15 s with what was last seen.</summary>
+    internal static void WaitUntil(Func<bool> done, Func<string> lastSeen)
+    {
         var until = DateTime.UtcNow.AddSeconds(15);
-        while (State(form) != state || !Detail(form).Contains(detailPart))
+        while (!done())
         {
-            Assert.True(DateTime.UtcNow < until, "Still " + State(form) + ": " + Detail(form));
+            Assert.True(DateTime.UtcNow < until, "Still " + lastSeen());
             Application.DoEvents();
             Thread.Sleep(10);
         }
