@@ -212,8 +212,7 @@ namespace NetworkDriveMapper
             var decision = AddResultText.Describe(PlannedAction.Map, add, snapshot, failure);
             _streak.NoteAddFinished(PlannedAction.Map, add, snapshot);
 
-            var win32Add = add == 0 ? 0 : add;
-            Publish(decision, win32Add, snapshot, "probe=not-run");
+            Publish(decision, add, snapshot, "probe=not-run");
         }
 
         /// <summary>
@@ -269,8 +268,7 @@ namespace NetworkDriveMapper
             var failure = addResult == 0 ? "" : Win32Format.Message(addResult);
             var decision = AddResultText.Describe(PlannedAction.ReconnectOurShare, addResult, followUp, failure);
             _streak.NoteAddFinished(PlannedAction.ReconnectOurShare, addResult, followUp);
-            var win32Add = addResult == 0 ? 0 : addResult;
-            Publish(decision, win32Add, followUp, "probe=not-run");
+            Publish(decision, addResult, followUp, "probe=not-run");
         }
 
         private void Publish(
