@@ -163,7 +163,7 @@ namespace NetworkDriveMapper
             }
 
             var decision = plan.Decision;
-            var win32Error = 0;
+            var win32Error = NO_ERROR;
 
             // For unexplained errors the detail is replaced with the system message; 1222 already
             // has its own text.
@@ -197,7 +197,7 @@ namespace NetworkDriveMapper
         private void RunMap()
         {
             var add = MprConnection.AddY();
-            if (add != 0)
+            if (add != NO_ERROR)
             {
                 DiagnosticLog.NoteNativeFailure(
                     "WNetAddConnection2W",
@@ -208,7 +208,7 @@ namespace NetworkDriveMapper
             // Reread after the add so the shown status reflects the drive's actual state, not only
             // the return code.
             var snapshot = MprConnection.QueryY();
-            var failure = add == 0 ? "" : Win32Format.Message(add);
+            var failure = add == NO_ERROR ? "" : Win32Format.Message(add);
             var decision = AddResultText.Describe(PlannedAction.Map, add, snapshot, failure);
             _streak.NoteAddFinished(PlannedAction.Map, add, snapshot);
 
@@ -222,7 +222,7 @@ namespace NetworkDriveMapper
         private void RunReconnect(bool allowCancel)
         {
             var firstAdd = MprConnection.AddY();
-            if (firstAdd != 0)
+            if (firstAdd != NO_ERROR)
             {
                 DiagnosticLog.NoteNativeFailure(
                     "WNetAddConnection2W",
@@ -251,7 +251,7 @@ namespace NetworkDriveMapper
             var cancel = MprConnection.CancelYIfStillOurShare(latest.OwnerRemote ?? "");
             DiagnosticLog.NoteCancel(cancel, Win32Format.Message(cancel));
             var secondAdd = MprConnection.AddY();
-            if (secondAdd != 0)
+            if (secondAdd != NO_ERROR)
             {
                 DiagnosticLog.NoteNativeFailure(
                     "WNetAddConnection2W",
@@ -265,7 +265,7 @@ namespace NetworkDriveMapper
 
         private void FinishReconnect(int addResult, DriveSnapshot followUp)
         {
-            var failure = addResult == 0 ? "" : Win32Format.Message(addResult);
+            var failure = addResult == NO_ERROR ? "" : Win32Format.Message(addResult);
             var decision = AddResultText.Describe(PlannedAction.ReconnectOurShare, addResult, followUp, failure);
             _streak.NoteAddFinished(PlannedAction.ReconnectOurShare, addResult, followUp);
             Publish(decision, addResult, followUp, "probe=not-run");
