@@ -218,7 +218,7 @@ internal sealed class MainForm : Form
         // Until the first check completes, the labels show the "mapping" copy.
         MappingDecision seed = StatusCopy.Mapping(PlannedAction.Map);
 
-        _letterValue = new Label { Text = "Y:", AutoSize = true };
+        _letterValue = new Label { Text = MappingTarget.DriveLetter, AutoSize = true };
         _targetValue = new Label { Text = MappingTarget.RemoteUnc, AutoSize = true };
 
         _stateValue = new Label { Text = seed.StateText, AutoSize = true };
@@ -226,7 +226,7 @@ internal sealed class MainForm : Form
 
         _detailValue = new Label { Text = seed.DetailText, AutoSize = true, MaximumSize = new Size(440, 0) };
         _headerIssue = new Label() { Text = "", AutoSize = true, Visible = false, MaximumSize = new Size(440, 0) };
-        _signInValue = new Label { Text = "Sign-in start: not registered", AutoSize = true, MaximumSize = new Size(440, 0) };
+        _signInValue = new Label { Text = SignInResult.NotRegisteredLabel, AutoSize = true, MaximumSize = new Size(440, 0) };
 
         TableLayoutPanel table = new() { ColumnCount = 2, RowCount = 6, Padding = new Padding(12) };
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 72f));
@@ -375,7 +375,7 @@ internal sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            _signInValue.Text = "Sign-in start: not registered. " + ex.Message;
+            _signInValue.Text = SignInResult.NotRegisteredLabel + ". " + ex.Message;
         }
     }
 
