@@ -211,7 +211,7 @@ internal sealed class MainForm : Form
         base.OnResize(eventArgs);
     }
 
-    // MARK: - building the window
+    // Building the window
 
     private void BuildChildren()
     {
@@ -397,7 +397,7 @@ internal sealed class MainForm : Form
         return appTitle + ".lnk";
     }
 
-    // MARK: - peeks and polls
+    // Timer and network-change handlers
 
     private void OnHeartbeatTick(object? sender, EventArgs eventArgs)
     {
