@@ -15,23 +15,23 @@ internal sealed class ProbeStreak
     /// <summary>
     /// Probing stops once the streak reaches Cap and only runs on a live connection to our share.
     /// </summary>
-    internal bool ShouldProbe(DriveSnapshot query)
+    internal bool ShouldProbe(DriveSnapshot snapshot)
     {
-        return Count < Cap && query.LiveConnection && UncCompare.IsOurShare(query.OwnerRemote);
+        return Count < Cap && snapshot.LiveConnection && UncCompare.IsOurShare(snapshot.OwnerRemote);
     }
 
-    internal CheckPlan OnProbeFinished(DriveSnapshot query, bool reached)
+    internal CheckPlan OnProbeFinished(DriveSnapshot snapshot, bool reached)
     {
-        if (!UncCompare.IsOurShare(query.OwnerRemote))
+        if (!UncCompare.IsOurShare(snapshot.OwnerRemote))
         {
             Count = 0;
-            return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(0)), allowCancel: false);
+            return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(0)), allowCancel: false);
         }
 
         if (reached)
         {
             Count = 0;
-            return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(0)), allowCancel: false);
+            return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(0)), allowCancel: false);
         }
 
         // The first miss only records 1; cancelling is allowed only on the second consecutive
@@ -39,31 +39,31 @@ internal sealed class ProbeStreak
         if (Count <= 0)
         {
             Count = 1;
-            return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(1)), allowCancel: false);
+            return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(1)), allowCancel: false);
         }
 
         Count = Cap;
-        return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(Count)), allowCancel: true);
+        return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(Count)), allowCancel: true);
     }
 
-    internal CheckPlan OnNoProbe(DriveSnapshot query)
+    internal CheckPlan OnNoProbe(DriveSnapshot snapshot)
     {
-        if (!UncCompare.IsOurShare(query.OwnerRemote))
+        if (!UncCompare.IsOurShare(snapshot.OwnerRemote))
         {
             Count = 0;
-            return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(0)), allowCancel: false);
+            return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(0)), allowCancel: false);
         }
 
         // A dead connection to our share keeps the current count and allows a cancel.
-        if (!query.LiveConnection)
+        if (!snapshot.LiveConnection)
         {
-            return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(Count)), allowCancel: true);
+            return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(Count)), allowCancel: true);
         }
 
         // A live connection that is not probed is treated as reaching the cap, without allowing a
         // cancel.
         Count = Cap;
-        return new CheckPlan(YDriveClassifier.Decide(query.WithProbes(Count)), allowCancel: false);
+        return new CheckPlan(YDriveClassifier.Decide(snapshot.WithProbes(Count)), allowCancel: false);
     }
 
     /// <summary>
